@@ -18,7 +18,7 @@ namespace BELNERIXUpdater
             catch (Exception ex)
             {
                 UpdaterLog.Error("Updater terminated unexpectedly", ex);
-                return (int)UpdateOutcome.Failed;
+                return (int)UpdateResult.Failed;
             }
         }
 
@@ -58,7 +58,7 @@ namespace BELNERIXUpdater
                         if (i + 1 >= args.Length)
                         {
                             UpdaterLog.Error("--manifest requires a URL or path.");
-                            return (int)UpdateOutcome.Failed;
+                            return (int)UpdateResult.Failed;
                         }
 
                         // The value is taken as written, with no lowercasing, because paths and
@@ -84,31 +84,31 @@ namespace BELNERIXUpdater
                         // The task and recovery commands return at once, so any arguments after
                         // them are never read. Success maps to exit code 0.
                         return ScheduledTaskInstaller.Install(minutes)
-                            ? (int)UpdateOutcome.NoChange
-                            : (int)UpdateOutcome.Failed;
+                            ? (int)UpdateResult.NoUpdateAvailable
+                            : (int)UpdateResult.Failed;
 
                     case "--uninstall-task":
                     case "/uninstall-task":
                         return ScheduledTaskInstaller.Uninstall()
-                            ? (int)UpdateOutcome.NoChange
-                            : (int)UpdateOutcome.Failed;
+                            ? (int)UpdateResult.NoUpdateAvailable
+                            : (int)UpdateResult.Failed;
 
                     case "--configure-recovery":
                     case "/configure-recovery":
                         return ServiceControl.ConfigureRecovery("QuaveRex")
-                            ? (int)UpdateOutcome.NoChange
-                            : (int)UpdateOutcome.Failed;
+                            ? (int)UpdateResult.NoUpdateAvailable
+                            : (int)UpdateResult.Failed;
 
                     case "--help":
                     case "-h":
                     case "/?":
                         PrintUsage();
-                        return (int)UpdateOutcome.NoChange;
+                        return (int)UpdateResult.NoUpdateAvailable;
 
                     default:
                         UpdaterLog.Error("Unrecognised argument '" + args[i] + "'.");
                         PrintUsage();
-                        return (int)UpdateOutcome.Failed;
+                        return (int)UpdateResult.Failed;
                 }
             }
 
@@ -134,7 +134,7 @@ namespace BELNERIXUpdater
                     UpdaterLog.Info("Another updater instance is already running; exiting.");
                     // An overlapping run exits with 0 rather than Failed, so a concurrent
                     // scheduled run is not reported as an error.
-                    return (int)UpdateOutcome.NoChange;
+                    return (int)UpdateResult.NoUpdateAvailable;
                 }
 
                 try
