@@ -31,6 +31,9 @@ namespace QuaveRex
                 args.SetObserved();
             };
 
+            // Logged before ServiceBase.Run, which blocks until the service manager stops every
+            // service.
+            SWLogHelper.AddLog(null, 0, VersionInfo.Current.ToString(), DateTime.UtcNow, 0, "QuaveRex is trying to Start and entered Main() method");
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {
