@@ -59,6 +59,7 @@ class Api:
             self.state = json.load(f)
         if database:
             if not os.path.exists(database) and self.state.get('database_sql'):
+                os.makedirs(os.path.dirname(os.path.abspath(database)), exist_ok=True)
                 with open(os.path.join(os.path.dirname(os.path.abspath(seed_file)), self.state['database_sql'])) as f:
                     connection = sqlite3.connect(database)
                     connection.executescript(f.read())
