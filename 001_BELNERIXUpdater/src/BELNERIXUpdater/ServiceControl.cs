@@ -24,26 +24,14 @@ namespace BELNERIXUpdater
         /// <summary>The state sc query reports, or null when it cannot be read.</summary>
         public static ServiceControllerStatus? GetStatus(string name)
         {
-            string output;
-            if (Run("sc.exe", "query " + name, out output) != 0)
-                return null;
-
-            int state;
-            if (!TryReadNumber(output, "STATE", out state))
-                return null;
-            return (ServiceControllerStatus)state;
+            int? state = ReadNumber("query " + name, "STATE");
+            return state.HasValue ? (ServiceControllerStatus)state.Value : (ServiceControllerStatus?)null;
         }
 
         public static ServiceStartMode? GetStartType(string name)
         {
-            string output;
-            if (Run("sc.exe", "qc " + name, out output) != 0)
-                return null;
-
-            int startType;
-            if (!TryReadNumber(output, "START_TYPE", out startType))
-                return null;
-            return (ServiceStartMode)startType;
+            int? startType = ReadNumber("qc " + name, "START_TYPE");
+            return startType.HasValue ? (ServiceStartMode)startType.Value : (ServiceStartMode?)null;
         }
 
         public static bool Start(string name, TimeSpan timeout)
@@ -159,11 +147,18 @@ namespace BELNERIXUpdater
             }
         }
 
-        private static bool TryReadNumber(string output, string field, out int value)
+        /// <summary>The number after "FIELD :" in what sc answers; null when sc fails or does not say.</summary>
+        private static int? ReadNumber(string arguments, string field)
         {
-            value = 0;
+            string output;
+            if (Run("sc.exe", arguments, out output) != 0)
+                return null;
+
+            int value;
             Match match = Regex.Match(output, field + @"\s*:\s*(\d+)");
-            return match.Success && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
+            return match.Success && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)
+                ? value
+                : (int?)null;
         }
     }
 }
