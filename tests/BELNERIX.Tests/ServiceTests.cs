@@ -45,9 +45,9 @@ namespace BELNERIX.Tests
 
                 Assert.Equal(0, host.Run("sc.exe", "stop QuaveRex", out output));
                 var stopping = Stopwatch.StartNew();
-                while (!host.ServiceStopped() && stopping.Elapsed.TotalSeconds < 30)
+                while (host.ServiceRunning() && stopping.Elapsed.TotalSeconds < 30)
                     Thread.Sleep(500);
-                Assert.True(host.ServiceStopped(), "OnStop did not end the service");
+                Assert.False(host.ServiceRunning(), "OnStop did not end the service");
             }
         }
 

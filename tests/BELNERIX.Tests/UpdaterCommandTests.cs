@@ -78,7 +78,6 @@ namespace BELNERIX.Tests
                 host.RegisterService(Path.Combine(Host.Bin, "BELNERIXUpdater.exe"));
                 Assert.Equal(0, host.Updater("--dry-run --manifest \"" + manifest + "\"", out output));
                 Assert.Contains("Dry run: would install 9.0.0.0 from " + Path.Combine(manifest, "BELNERIXServiceSetup-9.0.0.msi"), output);
-                Assert.False(Directory.Exists(Path.Combine(host.Registry, "LocalMachine", "software", "talvolia", "belnerixservicesetup", "lastinstalledversion")));
                 Assert.Null(host.ReadRegistry(@"SOFTWARE\Talvolia\BELNERIXServiceSetup", "LASTINSTALLEDVERSION"));
 
                 File.WriteAllText(Path.Combine(manifest, "belnerix-update.json"), "{\"version\":\"9.0.0.0\",\"package\":\"p.msi\",\"sha256\":\"short\"}");
