@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
@@ -335,6 +336,11 @@ namespace BELNERIXUpdater
 
         private UpdateResult AttemptRollback(string failedPackage, string rollbackPackage, Version installed)
         {
+            // A stuck msiexec still holds the installer: no further msiexec run and no start
+            // under it. Apply's finally says why the site is left as it is.
+            if (_installerAbandoned)
+                return UpdateResult.Failed;
+
             // Without a cached earlier package there is no reinstall. The new build stays as it
             // is.
             if (string.IsNullOrEmpty(rollbackPackage) || !File.Exists(rollbackPackage))
@@ -477,6 +483,16 @@ namespace BELNERIXUpdater
         {
             try
             {
+                // The signature must match the file's content: the certificate read below is only
+                // the signer's, and a file altered after signing still carries it.
+                int trust = WinVerifyTrustFile(path);
+                if (trust != 0)
+                {
+                    UpdaterLog.Error("The package's signature does not match its content (WinVerifyTrust 0x"
+                                     + trust.ToString("X8") + ").", null);
+                    return false;
+                }
+
                 X509Certificate signer = X509Certificate.CreateFromSignedFile(path);
                 using (X509Certificate2 cert = new X509Certificate2(signer))
                 {
@@ -524,6 +540,66 @@ namespace BELNERIXUpdater
                 // verification.
                 UpdaterLog.Error("Could not verify the package signature", ex);
                 return false;
+            }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int StructSize;
+            public string FilePath;
+            public IntPtr File;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int StructSize;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public int UiChoice;
+            public int RevocationChecks;
+            public int UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public int ProvFlags;
+            public int UiContext;
+            public IntPtr SignatureSettings;
+        }
+
+        // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy.
+        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+        /// <summary>0 when the file's signature is intact and trusted. Revocation is left to the
+        /// chain check in VerifyAuthenticode.</summary>
+        private static int WinVerifyTrustFile(string path)
+        {
+            WinTrustFileInfo file = new WinTrustFileInfo { StructSize = Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = path };
+            IntPtr filePointer = Marshal.AllocHGlobal(file.StructSize);
+            try
+            {
+                Marshal.StructureToPtr(file, filePointer, false);
+                // No UI, no revocation check, a file to verify.
+                WinTrustData data = new WinTrustData
+                {
+                    StructSize = Marshal.SizeOf(typeof(WinTrustData)),
+                    UiChoice = 2,
+                    RevocationChecks = 0,
+                    UnionChoice = 1,
+                    FileInfo = filePointer
+                };
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
+            }
+            finally
+            {
+                Marshal.DestroyStructure(filePointer, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(filePointer);
             }
         }
 

@@ -150,16 +150,43 @@ namespace QuaveRex.Helper
                 // share one event. Local\ is the fallback when creating a global object is
                 // refused, but then the two sides may not meet.
                 _drain = TryCreate(@"Global\" + DrainEventName, initialState: false)
-                    ?? TryCreate(@"Local\" + DrainEventName, initialState: false);
+                    ?? TryCreateLocal(DrainEventName, initialState: false);
 
                 // Idle starts signalled, so an updater that creates the event before any service
                 // has marked a job does not wait. The initial state only applies to whichever
                 // process creates the event; an existing event keeps its current state.
                 _idle = TryCreate(@"Global\" + IdleEventName, initialState: true)
-                    ?? TryCreate(@"Local\" + IdleEventName, initialState: true);
+                    ?? TryCreateLocal(IdleEventName, initialState: true);
 
                 _resolved = true;
             }
+        }
+
+        /// <summary>
+        /// The Local\ fallback, only when no global event of that name exists. One that exists
+        /// but may not be opened is the service's: a local event in its place would never meet
+        /// it, so the handle stays null.
+        /// </summary>
+        private static EventWaitHandle TryCreateLocal(string name, bool initialState)
+        {
+            try
+            {
+                EventWaitHandle existing;
+                if (EventWaitHandle.TryOpenExisting(@"Global\" + name, EventWaitHandleRights.Synchronize, out existing))
+                {
+                    existing.Dispose();
+                    return null;
+                }
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return null;
+            }
+            catch (Exception)
+            {
+            }
+
+            return TryCreate(@"Local\" + name, initialState);
         }
 
         private static EventWaitHandle TryCreate(string name, bool initialState)
