@@ -49,6 +49,9 @@ namespace QuaveRex
                 // Stored before Start and ScheduleJob, so Stop can still shut the scheduler down
                 // when a later step throws.
                 _scheduler = scheduler;
+                // A Stop that came while the factory ran found no scheduler to shut down, so this
+                // one must not start.
+                cancellationToken.ThrowIfCancellationRequested();
                 await scheduler.Start().ConfigureAwait(false);
 
                 var job = JobBuilder.Create<DataTransferJob>()

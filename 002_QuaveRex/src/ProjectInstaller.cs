@@ -16,6 +16,7 @@ namespace QuaveRex
         private const string ServiceName = "QuaveRex";
         private const string EventSource = "TalvoliaBELNERIX";
         private const string KeptKey = "BelnerixServiceKept";
+        private const string KeptPathKey = "BelnerixServiceKeptPath";
 
         private const uint ScManagerConnect = 0x0001;
         private const uint ServiceChangeConfig = 0x0002;
@@ -68,9 +69,9 @@ namespace QuaveRex
             if (ServiceExists())
             {
                 // Recorded so Commit and Rollback can tell this install did not register the
-                // service and must leave it alone.
+                // service and must leave its registration alone, bar the path Rollback restores.
                 stateSaver[KeptKey] = true;
-                PointServiceAtThisInstall();
+                PointServiceAtThisInstall(stateSaver);
                 Report(
                     "Kept the existing " + ServiceName + " service and its settings (account, start type, recovery).",
                     EventLogEntryType.Information);
@@ -86,7 +87,7 @@ namespace QuaveRex
         public override void Commit(IDictionary savedState)
         {
             // A kept service was not registered by this install, so there is
-            // nothing to commit or roll back for it.
+            // nothing to commit for it.
             if (WasKept(savedState))
             {
                 return;
@@ -99,6 +100,23 @@ namespace QuaveRex
         {
             if (WasKept(savedState))
             {
+                // The kept registration was pointed at this install's folder; point it back.
+                string previousPath = savedState[KeptPathKey] as string;
+                if (previousPath != null)
+                {
+                    try
+                    {
+                        using (RegistryKey root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                        using (RegistryKey key = root.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceName, true))
+                        {
+                            key?.SetValue("ImagePath", previousPath, RegistryValueKind.ExpandString);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Report("Could not restore the path of " + ServiceName + ": " + ex.Message, EventLogEntryType.Warning);
+                    }
+                }
                 return;
             }
 
@@ -119,7 +137,9 @@ namespace QuaveRex
                 return;
             }
 
-            base.Uninstall(savedState);
+            // A kept service was registered by an earlier install, so this install's saved state
+            // holds nothing of the nested installers; they unregister it from an empty state.
+            base.Uninstall(WasKept(savedState) ? null : savedState);
         }
 
         private static bool WasKept(IDictionary savedState)
@@ -172,7 +192,7 @@ namespace QuaveRex
         // registered binary path would still name the old folder. Point it at THIS
         // install's folder instead, so the settings survive while the code that runs
         // is the current version.
-        private void PointServiceAtThisInstall()
+        private void PointServiceAtThisInstall(IDictionary stateSaver)
         {
             string assembly = Parameter("assemblypath");
             if (string.IsNullOrEmpty(assembly))
@@ -202,6 +222,9 @@ namespace QuaveRex
                     {
                         return;
                     }
+
+                    // Kept so that Rollback can point the service back at the folder it ran from.
+                    stateSaver[KeptPathKey] = key.GetValue("ImagePath", null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
 
                     // Written as ExpandString, the same kind Windows uses for ImagePath, so
                     // environment-variable references elsewhere in the value keep working.

@@ -16,7 +16,7 @@ namespace BELNERIX.Tests
     internal sealed class ApiStandIn : IDisposable
     {
         public const string SiteToken = "SITE-TEST-TOKEN";
-        private static readonly int Port = FreePort();
+        internal static readonly int Port = FreePort();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "belnerix-api-" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -47,7 +48,8 @@ namespace BELNERIX.Tests
         [Fact]
         public async Task TransactionsAreReadInThirtyDaySlicesAndTheNextRunStartsFromTheApisMaxDate()
         {
-            using (var api = new ApiStandIn(SiteSql, Script("watermark", "2026-10-01", Stage(3, "TRANSACTION", TransactionQuery, parameter2: "dtrandate"))))
+            // 2026-12-01, sixty days on, is where two slices meet: its row is read once.
+            using (var api = new ApiStandIn(SiteSql, Script("watermark", "2026-10-02", Stage(3, "TRANSACTION", TransactionQuery, parameter2: "dtrandate"))))
             {
                 await Run();
 
@@ -59,13 +61,24 @@ namespace BELNERIX.Tests
                 Assert.Equal(6, api.Logs(35).Count(l => ((string)l["Description"]).StartsWith("Transaction : ")));
 
                 var slices = api.Logs(35).Select(l => Regex.Match((string)l["Description"], @"^Reading transactions (\S+) \.\. (\S+)")).Where(m => m.Success).ToList();
-                Assert.Equal((int)Math.Ceiling((DateTime.UtcNow - new DateTime(2026, 10, 1)).TotalDays / 30), slices.Count);
-                Assert.Equal("2026-10-01", slices[0].Groups[1].Value);
+                Assert.Equal((int)Math.Ceiling((DateTime.UtcNow - new DateTime(2026, 10, 2)).TotalDays / 30), slices.Count);
+                Assert.Equal("2026-10-02", slices[0].Groups[1].Value);
                 Assert.All(slices, m => Assert.True((DateTime.Parse(m.Groups[2].Value) - DateTime.Parse(m.Groups[1].Value)).TotalDays <= 30));
                 Assert.Equal("2026-12-10", (string)api.State["sites"][SiteToken]["scripts"][0]["MaxDate"]);
 
-                await Run();
+                // The next run, on a site whose culture has another calendar, still reads Gregorian dates.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                try
+                {
+                    await Run();
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = culture;
+                }
                 Assert.Equal(9, api.Rows(33).Count);
+                Assert.Equal("20261210", (string)api.Rows(33)[8]["dtrandate"]);
                 Assert.Equal("T1008", (string)api.Rows(33)[8]["TranNo"]);
                 Assert.Contains(api.Logs(35), l => ((string)l["Description"]).StartsWith("Reading transactions 2026-12-10 .. "));
             }

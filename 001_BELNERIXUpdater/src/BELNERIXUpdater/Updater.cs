@@ -948,7 +948,7 @@ namespace BELNERIXUpdater
 
             // Only the timestamp write decides whether the backoff took effect, because
             // IsInBackoff ignores the count when there is no timestamp.
-            bool recorded = WriteRegistry("LASTFETCHFAILUTC", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+            bool recorded = WriteRegistry("LASTFETCHFAILUTC", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             WriteRegistry("LASTFETCHFAILATTEMPTS", attempts.ToString(CultureInfo.InvariantCulture));
 
             // A silently unrecorded failure would retry immediately on every cycle, which
@@ -984,7 +984,7 @@ namespace BELNERIXUpdater
             WriteRegistry("LASTFAILEDVERSION", target.ToString());
             // As with the fetch record, the timestamp is the value that arms the backoff, so its
             // write result is what gets reported.
-            bool recorded = WriteRegistry("LASTFAILEDUTC", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
+            bool recorded = WriteRegistry("LASTFAILEDUTC", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             WriteRegistry("LASTFAILEDATTEMPTS", attempts.ToString(CultureInfo.InvariantCulture));
 
             // A silently unrecorded failure would retry on every cycle -- exactly the

@@ -217,8 +217,9 @@ namespace QuaveRex.DataHelper
 
                     // Deserialize unwraps for itself, so it takes the raw payload, not body.
                     response = Deserialize(responsePayload) ?? new Result<T>();
-                    // Null when the body has no "Table" array or it cannot be read as a DataTable.
-                    response.Data = TryReadTable(body);
+                    // The "Table" array when the body has one; otherwise the Data of a Result-shaped
+                    // body stays as deserialized.
+                    response.Data = TryReadTable(body) ?? response.Data;
                     response.IsSuccess = true;
                     response.Message = string.Empty;
                 }

@@ -19,7 +19,7 @@ namespace QuaveRex.Helper
         {
             string encryptedEmail = Encrypt(emailaddress);
             Result<SaveResult> emailResult = await BELNERIXDataHelper<SaveResult>
-                .Post("/api/BELNERIX/56/?para1=" + encryptedEmail + "&para2=" + subject + "&para3=" + body, payload)
+                .Post("/api/BELNERIX/56/?para1=" + Uri.EscapeDataString(encryptedEmail) + "&para2=" + Uri.EscapeDataString(subject) + "&para3=" + Uri.EscapeDataString(body), payload)
                 .ConfigureAwait(false);
             return emailResult.IsSuccess;
         }

@@ -1,6 +1,7 @@
 using QuaveRex.DataHelper;
 using QuaveRex.Model;
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace QuaveRex.Helper
@@ -36,8 +37,8 @@ namespace QuaveRex.Helper
             return new LogInfo
             {
                 Step = step,
-                Start = start.ToString("yyyy-MM-dd HH:mm:ss"),
-                End = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+                Start = start.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                End = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                 RecordCount = recordCount,
                 Description = description,
                 Message = message

@@ -55,7 +55,8 @@ namespace QuaveRex.Model
 
                 foreach (PropertyInfo property in properties)
                 {
-                    ColumnInfo column = schemacolumnInfo.FirstOrDefault();
+                    // Each value takes the type of its own column; one not in the schema is text.
+                    ColumnInfo column = schemacolumnInfo.FirstOrDefault(c => string.Equals(c.Name, property.Name, StringComparison.OrdinalIgnoreCase)) ?? new ColumnInfo();
                     string dbType = SelectDataTypeForSql(column.Type, column.Length, column.Precision);
 
                     object value = type.GetProperty(property.Name).GetValue(response, null);
@@ -66,7 +67,7 @@ namespace QuaveRex.Model
                             string EscapedString = value.ToString().Trim();
                             if (EscapedString.Contains("'"))
                             {
-                                EscapedString = EscapedString.Replace("'", " ");
+                                EscapedString = EscapedString.Replace("'", "''");
                             }
                             valueList.Add("'" + EscapedString + "'");
                         }
@@ -87,7 +88,7 @@ namespace QuaveRex.Model
                     }
                     else
                     {
-                        valueList.Add("' '");
+                        valueList.Add("NULL");
                     }
                 }
                 values.Add("(" + string.Join(",", valueList) + ")");
@@ -155,11 +156,17 @@ namespace QuaveRex.Model
                     sqlDataType = "nvarchar (" + length + ")";
                     break;
                 case 11:
-                case 12:
                 case 13:
+                    sqlDataType = "nvarchar (" + length + ")";
+                    break;
+                case 12:
+                    sqlDataType = "nvarchar(MAX)";
+                    break;
                 case 14:
+                    sqlDataType = "real";
+                    break;
                 case 15:
-                    sqlDataType = "guid";
+                    sqlDataType = "uniqueidentifier";
                     break;
                 case 18:
                     sqlDataType = "nvarchar(MAX)";
@@ -205,8 +212,8 @@ namespace QuaveRex.Model
             {
                 try
                 {
-                    int start = queryString.IndexOf(strStart, 0) + strStart.Length;
-                    int end = queryString.LastIndexOf(strEnd);
+                    int start = queryString.IndexOf(strStart, 0, StringComparison.OrdinalIgnoreCase) + strStart.Length;
+                    int end = queryString.LastIndexOf(strEnd, StringComparison.OrdinalIgnoreCase);
                     string[] cols = queryString.Substring(start, end - start).Split(',');
                     foreach (string item in cols)
                     {

@@ -89,7 +89,10 @@ namespace QuaveRex.ODBC
                     {
                         odbcCmd.CommandType = CommandType.Text;
                         odbcCmd.CommandTimeout = BelnerixConfig.QueryTimeoutSeconds;
-                        schema = odbcCmd.ExecuteReader(CommandBehavior.KeyInfo).GetSchemaTable();
+                        using (OdbcDataReader reader = odbcCmd.ExecuteReader(CommandBehavior.KeyInfo))
+                        {
+                            schema = reader.GetSchemaTable();
+                        }
 
                         List<string> columnNames = new List<string>();
                         string tableName = "";

@@ -40,7 +40,9 @@ namespace QuaveRex.Script
         }
 
         /// <summary>Reads a date from a DateTime or its text form, trying the
-        /// current culture first and the invariant culture second.</summary>
+        /// current culture first and the invariant culture second. A current
+        /// culture whose calendar is not the Gregorian one would read 2026 as a
+        /// year of its own calendar, so it is passed over.</summary>
         internal static bool TryParseDate(object value, out DateTime result)
         {
             result = default(DateTime);
@@ -58,12 +60,13 @@ namespace QuaveRex.Script
             {
                 return false;
             }
-            return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out result)
+            CultureInfo local = CultureInfo.CurrentCulture.Calendar is GregorianCalendar ? CultureInfo.CurrentCulture : CultureInfo.InvariantCulture;
+            return DateTime.TryParse(text, local, DateTimeStyles.None, out result)
                 || DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out result);
         }
 
-        /// <summary>Formats a date as a SQL literal for the given date type;
-        /// the default is the ODBC {d '...'} form.</summary>
+        /// <summary>Formats a date as a SQL literal for the given date type, in the
+        /// invariant culture; the default is the ODBC {d '...'} form.</summary>
         internal static string DatesForSQL(DateTime date, string dateType)
         {
             try
@@ -73,17 +76,17 @@ namespace QuaveRex.Script
                     case "NODATE":
                         return string.Empty;
                     case "ACCPAC":
-                        return date.ToString("yyyyMMdd");
+                        return date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                     case "DATETIME":
-                        return " Convert(Date,'" + date.ToString("yyyy-MM-dd") + "')";
+                        return " Convert(Date,'" + date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "')";
                     case "SQLDATE":
-                        return date.ToString("yyyy-MM-dd");
+                        return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     case "SQLTEXTDATE":
-                        return "'" + date.ToString("yyyy-MM-dd") + "'";
+                        return "'" + date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
                     case "TIMESTAMP":
-                        return "{ts '" + date.ToString("yyyy-MM-dd HH:mm:ss") + "'}";
+                        return "{ts '" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'}";
                     default:
-                        return "{d '" + date.ToString("yyyy-MM-dd") + "'}";
+                        return "{d '" + date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'}";
                 }
             }
             catch(Exception ex)

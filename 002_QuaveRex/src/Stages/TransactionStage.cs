@@ -7,6 +7,7 @@ using QuaveRex.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace QuaveRex.Stages
@@ -39,7 +40,7 @@ namespace QuaveRex.Stages
 
             public string Describe()
             {
-                return Start.ToString("yyyy-MM-dd") + " .. " + End.ToString("yyyy-MM-dd");
+                return Start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " .. " + End.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
         }
 
@@ -222,10 +223,10 @@ namespace QuaveRex.Stages
         /// before the batches are uploaded.</summary>
         private static async Task<bool> CommitDeleteAsync(StageContext ctx, string deleteDates, DateTime boundary, int step, DateTime now)
         {
-            Result<SaveResult> commit = await BELNERIXDataHelper<SaveResult>.Post("api/BELNERIX/49/?Token=" + ctx.Token.Trim() + "&Para1=" + deleteDates.Trim() + "&Para3=" + boundary.ToString("yyyy-MM-dd"), ctx.Client).ConfigureAwait(false);
+            Result<SaveResult> commit = await BELNERIXDataHelper<SaveResult>.Post("api/BELNERIX/49/?Token=" + ctx.Token.Trim() + "&Para1=" + deleteDates.Trim() + "&Para3=" + boundary.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ctx.Client).ConfigureAwait(false);
             if(!commit.IsSuccess || commit.Data == null || commit.Data.Rows.Count == 0)
             {
-                SWLogHelper.AddFailure(ctx.Client, step, "Delete-dates commit failed for option " + deleteDates.Trim(), now, "Boundary " + boundary.ToString("yyyy-MM-dd") + "; " + (string.IsNullOrEmpty(commit.Message) ? "No rows returned" : commit.Message) + " - rows were read but NOT uploaded, so nothing was replaced.");
+                SWLogHelper.AddFailure(ctx.Client, step, "Delete-dates commit failed for option " + deleteDates.Trim(), now, "Boundary " + boundary.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "; " + (string.IsNullOrEmpty(commit.Message) ? "No rows returned" : commit.Message) + " - rows were read but NOT uploaded, so nothing was replaced.");
                 return false;
             }
             return true;
@@ -257,7 +258,8 @@ namespace QuaveRex.Stages
         }
 
         /// <summary>Cuts from..to into consecutive slices of at most <paramref
-        /// name="maxDays"/> days, each starting where the previous one ends. An
+        /// name="maxDays"/> days, each ending just before the next one starts, so
+        /// the inclusive range queries never read a boundary date twice. An
         /// empty range or a non-positive maxDays gives a single slice.</summary>
         private static List<DateSlice> BuildDateSlices(DateTime from, DateTime to, int maxDays)
         {
@@ -269,7 +271,7 @@ namespace QuaveRex.Stages
             }
             for(DateTime sliceStart = from; sliceStart < to; sliceStart = sliceStart.AddDays(maxDays))
             {
-                DateTime sliceEnd = sliceStart.AddDays(maxDays);
+                DateTime sliceEnd = sliceStart.AddDays(maxDays).AddTicks(-1);
                 if(sliceEnd > to)
                 {
                     sliceEnd = to;
@@ -319,7 +321,7 @@ namespace QuaveRex.Stages
                         SWLogHelper.AddFailure(client, step, "Unparseable transaction date", DateTime.UtcNow, "Value was '" + row["dtrandate"] + "' for query " + query);
                         return false;
                     }
-                    row["NewDate"] = transDate.ToString("yyyyMMdd");
+                    row["NewDate"] = transDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                     row["LTAG"] = "107";
                 }
                 tranDataTable.Columns.Remove("dtrandate");
